@@ -426,7 +426,7 @@ namespace AlnoRel
                 {
                     // Relative path under data\lang\eng, which matches the target path under
                     // gameDir.
-                    string rel = f.Substring(basePack.Length).TrimStart('\\');
+                    string rel = f.Substring(basePack.Length).Replace('/', '\\').TrimStart('\\');
                     try
                     {
                         if (rel.EndsWith(".tmp", StringComparison.OrdinalIgnoreCase)) { File.Delete(f); continue; } // interrupted-write remnant
@@ -475,7 +475,7 @@ namespace AlnoRel
         {
             if (manifestPath == null || full == null || !File.Exists(full)) return false;
             string rel = manifestPath.Replace('/', '\\');
-            string abs = Path.GetFullPath(full);
+            string abs = Path.GetFullPath(full).Replace('/', '\\');
             // The game directory is worked out from the file path by removing manifestPath from
             // its end.
             if (!abs.EndsWith("\\" + rel, StringComparison.OrdinalIgnoreCase)) return false;

@@ -711,8 +711,8 @@ namespace AlnoRel
         {
             LoginResult r = Api.Login(user, pw);
             var psi = GameLauncher.BuildStartInfo(r);
-            // Apply the journal hotkey setting to the game folder.
-            try { JournalHotkey.Apply(Settings.GameFolder); } catch (Exception) { }
+            // Apply the journal hotkey setting to the game folder only while the "journal on U" box is ticked.
+            if (Settings.JournalHotkeyEnabled) try { JournalHotkey.Apply(Settings.GameFolder); } catch (Exception) { }
             // Write the game language the player picked into the game folder.
             if (Settings.Active != null)
             {

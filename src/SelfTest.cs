@@ -905,7 +905,7 @@ namespace AlnoRel
             Check("Hebrew UI strings: every key translated", Strings.MissingKeys("he").Count == 0, string.Join(",", Strings.MissingKeys("he").ToArray()));
             string uiLang = Strings.Lang;
             Strings.Lang = "ko";
-            Check("ko: T(login) is Korean, brand kept", Strings.T("login") == "" && Strings.T("err_av_blocked").Contains("Warcry") && !Strings.IsRtl, Strings.T("login"));
+            Check("ko: T(login) is Korean, brand kept", Strings.T("login") == "로그인" && Strings.T("err_av_blocked").Contains("Warcry") && !Strings.IsRtl, Strings.T("login"));
             Strings.Lang = uiLang;
 
             var st = new Settings();

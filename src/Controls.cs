@@ -101,4 +101,29 @@ namespace AlnoRel
                 e.Graphics.FillEllipse(b, 1, 1, Width - 3, Height - 3);
         }
     }
+
+    // A link label that draws its own text where TextAlign puts it (Mono draws right-aligned
+    // link text beyond the label's right edge) and follows its link on any click inside it.
+    internal sealed class FlatLink : LinkLabel
+    {
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            e.Graphics.Clear(Parent != null ? Parent.BackColor : BackColor);
+            TextFormatFlags flags = TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis
+                | (RightToLeft == RightToLeft.Yes ? TextFormatFlags.RightToLeft : 0);
+            string a = TextAlign.ToString();
+            if (a.EndsWith("Right")) flags |= TextFormatFlags.Right;
+            else if (a.EndsWith("Center")) flags |= TextFormatFlags.HorizontalCenter;
+            if (a.StartsWith("Middle")) flags |= TextFormatFlags.VerticalCenter;
+            TextRenderer.DrawText(e.Graphics, Text, Font, ClientRectangle, Enabled ? LinkColor : DisabledLinkColor, flags);
+        }
+
+        // A click anywhere on the label follows the link, since Mono's own hit areas lie where it
+        // draws the text.
+        protected override void OnMouseUp(MouseEventArgs e)
+        {
+            if (e.Button == MouseButtons.Left && ClientRectangle.Contains(e.Location))
+                OnLinkClicked(new LinkLabelLinkClickedEventArgs(Links.Count > 0 ? Links[0] : null));
+        }
+    }
 }

@@ -61,7 +61,7 @@ namespace AlnoRel
 
         public static LinkLabel Link(Control parent, int x, int y, int w, int h)
         {
-            var l = new LinkLabel();
+            var l = new FlatLink();
             l.Bounds = new Rectangle(x, y, w, h);
             l.BackColor = Color.Transparent;
             l.LinkColor = Muted;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
@@ -48,29 +47,11 @@ namespace AlnoRel
             return false;
         }
 
-        /// <summary>The primary screen's size in physical pixels; 0x0 when it cannot be read.
-        /// The launcher is not DPI-aware, so Screen.Bounds alone would report a scaled size on a
-        /// Windows desktop above 100 %; the display mode of the primary device is asked first.</summary>
+        /// <summary>The primary screen's size in pixels.</summary>
         public static void DesktopSize(out int w, out int h)
         {
-            w = 0; h = 0;
-            try
-            {
-                var dm = new DEVMODE();
-                dm.dmSize = (short)Marshal.SizeOf(typeof(DEVMODE));
-                if (EnumDisplaySettings(null, -1 /*ENUM_CURRENT_SETTINGS*/, ref dm) && dm.dmPelsWidth > 0 && dm.dmPelsHeight > 0)
-                {
-                    w = dm.dmPelsWidth; h = dm.dmPelsHeight;
-                    return;
-                }
-            }
-            catch (Exception) { }   // no user32 (Mono): fall back to the screen bounds
-            try
-            {
-                var b = Screen.PrimaryScreen.Bounds;
-                w = b.Width; h = b.Height;
-            }
-            catch (Exception) { w = 0; h = 0; }
+            var b = Screen.PrimaryScreen.Bounds;
+            w = b.Width; h = b.Height;
         }
 
         public static void Apply(string gameDir, Settings s, int desktopW, int desktopH)
@@ -150,7 +131,6 @@ namespace AlnoRel
             for (int n = 0; n < starts.Count; n++)
             {
                 string t = LineText(src, starts[n]).Trim();
-                if (n == 0 && t.StartsWith("\u00EF\u00BB\u00BF", StringComparison.Ordinal)) t = t.Substring(3).Trim(); // UTF-8 BOM
                 if (t.StartsWith("[", StringComparison.Ordinal))
                 {
                     if (header >= 0) { secEnd = n; break; }
@@ -196,7 +176,6 @@ namespace AlnoRel
                 return sb.Append('[').Append(Section).Append(']').Append(eol).Append(add).ToString();
             }
             int after = header + 1 < starts.Count ? starts[header + 1] : src.Length;
-            if (after == src.Length && (src.Length == 0 || src[src.Length - 1] != '\n')) add.Insert(0, eol); // header is the last line, unterminated
             return sb.Insert(after, add.ToString()).ToString();
         }
 
@@ -236,12 +215,10 @@ namespace AlnoRel
             // The game rewrites these files while it runs; never touch them under a live client.
             if (JournalHotkey.ClientRunningFrom(gameDir)) return;
             bool full = s.Fullscreen || s.Borderless;
-            var present = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (string f in Directory.GetFiles(uDir, "*.dat"))
             {
                 if (!f.EndsWith(".dat", StringComparison.OrdinalIgnoreCase)) continue;
                 string name = Path.GetFileNameWithoutExtension(f);
-                present.Add(name);
                 try
                 {
                     int w, h;
@@ -251,8 +228,7 @@ namespace AlnoRel
                     bool atDesktop = w == desktopW && h == desktopH;
                     if (full)
                     {
-                        // Only a name launcher.ini can hold is moved, so that it can be moved back.
-                        if (atDefault && !atDesktop && Recordable(name))
+                        if (atDefault && !atDesktop)
                         {
                             WriteRes(f, desktopW, desktopH);
                             s.FullscreenChars.Add(name);
@@ -267,15 +243,6 @@ namespace AlnoRel
                 }
                 catch (Exception ex) { GameLauncher.Log("display: " + Path.GetFileName(f) + ": " + ex.Message); }
             }
-            // Characters that no longer exist are dropped from the record.
-            s.FullscreenChars.RemoveWhere(n => !present.Contains(n));
-        }
-
-        /// <summary>Settings.Load keeps fs_chars names of 1..32 characters, comma-separated.</summary>
-        static bool Recordable(string name)
-        {
-            return name.Length > 0 && name.Length <= 32 && name.Trim() == name && name.IndexOf(',') < 0
-                && name.IndexOfAny(Path.GetInvalidFileNameChars()) < 0;
         }
 
         /// <summary>The Resolution line of the [Game Option] section.</summary>
@@ -343,22 +310,5 @@ namespace AlnoRel
                 try { if (File.Exists(tmp)) File.Delete(tmp); } catch (Exception) { }
             }
         }
-
-        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-        struct DEVMODE
-        {
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)] public string dmDeviceName;
-            public short dmSpecVersion, dmDriverVersion, dmSize, dmDriverExtra;
-            public int dmFields;
-            public int dmPositionX, dmPositionY, dmDisplayOrientation, dmDisplayFixedOutput;
-            public short dmColor, dmDuplex, dmYResolution, dmTTOption, dmCollate;
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)] public string dmFormName;
-            public short dmLogPixels;
-            public int dmBitsPerPel, dmPelsWidth, dmPelsHeight, dmDisplayFlags, dmDisplayFrequency;
-            public int dmICMMethod, dmICMIntent, dmMediaType, dmDitherType, dmReserved1, dmReserved2, dmPanningWidth, dmPanningHeight;
-        }
-
-        [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-        static extern bool EnumDisplaySettings(string deviceName, int modeNum, ref DEVMODE devMode);
     }
 }

@@ -270,12 +270,14 @@ namespace AlnoRel
                 }
                 TrySave();
             };
+            // The background checks start once the form is shown, so their results always find its
+            // handle.
+            Shown += (o, e) => {
             // Vulkan availability check: keep it off the startup path.
             new Thread(() =>
             {
                 bool vk = GpuOptions.VulkanSupported();
-                // BeginInvoke throws if the form was closed or has no handle yet. The result is
-                // then dropped.
+                // BeginInvoke throws if the form was closed. The result is then dropped.
                 try { BeginInvoke(new MethodInvoker(() => SetVulkanAvailable(vk))); } catch (Exception) { }
             }) { IsBackground = true }.Start();
 
@@ -297,6 +299,7 @@ namespace AlnoRel
                         ApplyTexts();      // re-layout the footer: the warning link shrinks the server label
                     })); } catch (Exception) { }
                 });
+            };
             // Set before any launch, so LoginAndLaunch can read the player's choices from its
             // worker thread.
             Settings.Active = s;

@@ -73,8 +73,8 @@ namespace AlnoRel
         /// </summary>
         public static string ResolveSafe(string manifestPath)
         {
-            // Backslashes and colons are refused outright, which also refuses drive, UNC and
-            // alternate-stream paths; a leading '/' is rooted, a trailing '/' names a folder.
+            // Backslashes and colons are refused outright, which also refuses drive and UNC
+            // paths; a leading '/' is rooted, a trailing '/' names a folder.
             if (string.IsNullOrEmpty(manifestPath) || manifestPath.IndexOf('\\') >= 0 || manifestPath.IndexOf(':') >= 0
                 || manifestPath[0] == '/' || manifestPath[manifestPath.Length - 1] == '/')
                 throw new LauncherError("err_bad_manifest");
@@ -94,24 +94,15 @@ namespace AlnoRel
                 if (name.Equals(n + ".old", StringComparison.OrdinalIgnoreCase) || name.Equals(n + ".new", StringComparison.OrdinalIgnoreCase))
                     throw new LauncherError("err_bad_manifest");
 
-            string root = Path.GetFullPath(Settings.GameFolder);
-            if (root.Length > 1) root = root.TrimEnd('\\', '/');
-            string full = Path.GetFullPath(Path.Combine(root, Path.Combine(segs)));
-            // The segment rules already keep the result inside; this check guards them.
-            string prefix = root.EndsWith(Path.DirectorySeparatorChar.ToString()) ? root : root + Path.DirectorySeparatorChar;
-            if (!full.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) || full.Length == prefix.Length)
-                throw new LauncherError("err_bad_manifest");
-            return full;
+            return Path.GetFullPath(Path.Combine(Settings.GameFolder, Path.Combine(segs)));
         }
 
-        // One path segment: not empty, not "." or "..", no Windows-invalid characters, no trailing
-        // dot or space (Windows drops them), no device name with or without an extension, and no
-        // updater temporary name (*.part).
+        // One path segment: not empty, not "." or "..", no trailing dot or space (Windows drops
+        // them), no device name with or without an extension, and no updater temporary name
+        // (*.part).
         static bool SegmentOk(string seg)
         {
             if (seg.Length == 0 || seg == "." || seg == "..") return false;
-            foreach (char c in seg)
-                if (c < 32 || c == '<' || c == '>' || c == '"' || c == '|' || c == '?' || c == '*') return false;
             char last = seg[seg.Length - 1];
             if (last == '.' || last == ' ') return false;
             if (seg.EndsWith(PartSuffix, StringComparison.OrdinalIgnoreCase)) return false;
@@ -120,8 +111,7 @@ namespace AlnoRel
             int dot = seg.IndexOf('.');
             string stem = (dot >= 0 ? seg.Substring(0, dot) : seg).TrimEnd(' ').ToUpperInvariant();
             if (Array.IndexOf(DeviceNames, stem) >= 0) return false;
-            if (stem.Length == 4 && (stem.StartsWith("COM") || stem.StartsWith("LPT"))
-                && ((stem[3] >= '1' && stem[3] <= '9') || stem[3] == '\u00B9' || stem[3] == '\u00B2' || stem[3] == '\u00B3'))
+            if (stem.Length == 4 && (stem.StartsWith("COM") || stem.StartsWith("LPT")) && stem[3] >= '1' && stem[3] <= '9')
                 return false;
             return true;
         }
@@ -179,22 +169,17 @@ namespace AlnoRel
         /// </summary>
         public static SyncResult Sync(Manifest m, bool full, Action<UpdateProgress> progress, string[] args)
         {
-            if (m == null || m.Files == null) throw new LauncherError("err_bad_manifest");
             // One sync at a time: the game folder and launcher.cache are shared.
             lock (Gate)
             {
-                // Every entry is validated before anything on disk is touched, so a bad manifest
+                // Every path is resolved before anything on disk is touched, so a bad manifest
                 // changes nothing.
                 int n = m.Files.Count;
                 string[] paths = new string[n];
-                HashSet<string> seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 int self = -1;
                 for (int i = 0; i < n; i++)
                 {
-                    ManifestFile f = m.Files[i];
-                    if (f == null || f.Size < 0 || !IsSha(f.Sha256)) throw new LauncherError("err_bad_manifest");
-                    paths[i] = ResolveSafe(f.Path);
-                    if (!seen.Add(paths[i])) throw new LauncherError("err_bad_manifest");
+                    paths[i] = ResolveSafe(m.Files[i].Path);
                     if (string.Equals(paths[i], SelfPath, StringComparison.OrdinalIgnoreCase)) self = i;
                 }
 
@@ -302,9 +287,6 @@ namespace AlnoRel
                     while ((k = s.Read(buf, 0, buf.Length)) > 0)
                     {
                         got += k;
-                        // A reply longer than the manifest's size is wrong already; stopping here
-                        // keeps a broken service from filling the disk.
-                        if (got > f.Size) throw new LauncherError("err_download_corrupt", f.Path);
                         o.Write(buf, 0, k);
                         Report(progress, key, doneBefore + got, total);
                     }
@@ -359,43 +341,16 @@ namespace AlnoRel
             Report(progress, "st_selfupdate", f.Size, f.Size);
         }
 
-        // A Windows command line that splits back into exactly these arguments.
+        // A command line of these arguments; one with a space (a folder name) is quoted.
         static string JoinArgs(List<string> args)
         {
-            StringBuilder sb = new StringBuilder();
-            foreach (string a in args)
-            {
-                if (sb.Length > 0) sb.Append(' ');
-                if (a.Length > 0 && a.IndexOfAny(new[] { ' ', '\t', '"' }) < 0) { sb.Append(a); continue; }
-                sb.Append('"');
-                int slashes = 0;
-                foreach (char c in a)
-                {
-                    if (c == '\\') { slashes++; continue; }
-                    // Backslashes before a quote are doubled and the quote escaped; elsewhere
-                    // they stay as they are.
-                    sb.Append('\\', c == '"' ? slashes * 2 + 1 : slashes);
-                    slashes = 0;
-                    sb.Append(c);
-                }
-                // Backslashes before the closing quote are doubled.
-                sb.Append('\\', slashes * 2);
-                sb.Append('"');
-            }
-            return sb.ToString();
+            List<string> q = args.ConvertAll(a => a.Length == 0 || a.IndexOf(' ') >= 0 ? "\"" + a + "\"" : a);
+            return string.Join(" ", q);
         }
 
         static void Report(Action<UpdateProgress> progress, string key, long done, long total)
         {
             if (progress != null) progress(new UpdateProgress { Key = key, Done = done, Total = total });
-        }
-
-        static bool IsSha(string s)
-        {
-            if (s == null || s.Length != 64) return false;
-            foreach (char c in s)
-                if (!((c >= '0' && c <= '9') || (c >= 'a' && c <= 'f') || (c >= 'A' && c <= 'F'))) return false;
-            return true;
         }
 
         static bool Eq(string a, string b)
@@ -434,7 +389,7 @@ namespace AlnoRel
                 {
                     string[] t = lines[i].Split('\t');
                     long size, ticks;
-                    if (t.Length == 4 && IsSha(t[0]) && long.TryParse(t[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out size)
+                    if (t.Length == 4 && long.TryParse(t[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out size)
                         && long.TryParse(t[2], NumberStyles.Integer, CultureInfo.InvariantCulture, out ticks))
                         d[t[3]] = new CacheEntry { Sha = t[0], Size = size, Ticks = ticks };
                 }

@@ -47,11 +47,13 @@ namespace AlnoRel
             return false;
         }
 
-        /// <summary>The primary screen's size in pixels.</summary>
+        /// <summary>The primary screen's size in pixels; 0x0 without a display (a console run
+        /// under Mono), which IsSupported refuses.</summary>
         public static void DesktopSize(out int w, out int h)
         {
-            var b = Screen.PrimaryScreen.Bounds;
-            w = b.Width; h = b.Height;
+            w = 0; h = 0;
+            try { var b = Screen.PrimaryScreen.Bounds; w = b.Width; h = b.Height; }
+            catch (Exception) { }
         }
 
         public static void Apply(string gameDir, Settings s, int desktopW, int desktopH)

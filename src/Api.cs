@@ -18,9 +18,8 @@ namespace AlnoRel
         private static volatile string _url;
         private static volatile string _pin = "";
 
-        // No address is compiled in: the user's rule (DEVELOPERS.md) forbids one, in plain text
-        // or behind a decoder. The launcher therefore always runs with --service or
-        // NORTERIO_SERVICE_URL.
+        // No address is compiled in, so a run names its service with --service,
+        // NORTERIO_SERVICE_URL or, in tester mode, test_service in launcher.ini.
         public static string CompiledUrl
         {
             get { return ""; }

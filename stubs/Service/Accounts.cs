@@ -16,32 +16,14 @@ namespace StandInService
         // \z and not $: $ also matches before a final newline.
         private static readonly Regex NameRx = new Regex(@"^[A-Za-z0-9_]{1,15}\z", RegexOptions.CultureInvariant);
         private static readonly RandomNumberGenerator Rng = RandomNumberGenerator.Create();
-        // Checked against when the name is unknown, so both refusals take the same time.
-        private static readonly Account Dummy = new Account(null, "not a password");
 
         private readonly Dictionary<string, Account> _byName = new Dictionary<string, Account>(StringComparer.OrdinalIgnoreCase);
 
         private sealed class Account
         {
-            public readonly string Name;
-            public readonly byte[] Salt;
-            public readonly byte[] Hash;
-
-            public Account(string name, string pw)
-            {
-                Name = name;
-                Salt = Random(SaltBytes);
-                Hash = Derive(pw, Salt);
-            }
-
-            public bool Matches(string pw)
-            {
-                byte[] h = Derive(pw, Salt);
-                // Every byte is compared, so the time does not tell how much matched.
-                int diff = 0;
-                for (int i = 0; i < h.Length; i++) diff |= h[i] ^ Hash[i];
-                return diff == 0;
-            }
+            public string Name;
+            public byte[] Salt;
+            public string Hash;
         }
 
         // The register refusal for a name and password, or null when both are acceptable.
@@ -56,7 +38,8 @@ namespace StandInService
         public bool Add(string user, string pw)
         {
             // The slow hash runs outside the lock.
-            Account a = new Account(user, pw);
+            Account a = new Account { Name = user, Salt = Random(SaltBytes) };
+            a.Hash = Derive(pw, a.Salt);
             lock (_byName)
             {
                 if (_byName.ContainsKey(user)) return false;
@@ -70,8 +53,7 @@ namespace StandInService
         {
             Account a = null;
             if (user != null) lock (_byName) { _byName.TryGetValue(user, out a); }
-            bool ok = (a ?? Dummy).Matches(pw ?? "");
-            return a != null && ok ? a.Name : null;
+            return a != null && Derive(pw ?? "", a.Salt) == a.Hash ? a.Name : null;
         }
 
         // A fresh positive ticket.
@@ -90,10 +72,10 @@ namespace StandInService
             return Convert.ToBase64String(Random(24)).Replace('+', '-').Replace('/', '_');
         }
 
-        private static byte[] Derive(string pw, byte[] salt)
+        private static string Derive(string pw, byte[] salt)
         {
             using (Rfc2898DeriveBytes k = new Rfc2898DeriveBytes(pw, salt, Iterations, HashAlgorithmName.SHA256))
-                return k.GetBytes(HashBytes);
+                return Convert.ToBase64String(k.GetBytes(HashBytes));
         }
 
         private static byte[] Random(int n)

@@ -16,8 +16,6 @@ namespace StandInService
     internal static class Program
     {
         private const string Usage = "usage: StandInService.exe --port P --files DIR [--game-host HOST] [--game-port N]";
-        // Request bodies are a few small JSON fields; anything bigger is refused unread.
-        private const int MaxBody = 64 * 1024;
 
         private static string _root;                 // full path of the served folder, no trailing separator
         private static string _gameHost = "localhost";
@@ -298,19 +296,14 @@ namespace StandInService
             ctx.Response.OutputStream.Write(b, 0, b.Length);
         }
 
-        // The request's JSON object, or null when it is missing, too big or not an object.
+        // The request's JSON object, or null when it is missing or not an object.
         private static Dictionary<string, object> Body(HttpListenerContext ctx)
         {
-            if (ctx.Request.ContentLength64 > MaxBody) return null;
-            MemoryStream ms = new MemoryStream();
-            byte[] buf = new byte[8192];
-            int n;
-            while ((n = ctx.Request.InputStream.Read(buf, 0, buf.Length)) > 0)
+            try
             {
-                ms.Write(buf, 0, n);
-                if (ms.Length > MaxBody) return null;
+                using (StreamReader r = new StreamReader(ctx.Request.InputStream, Encoding.UTF8))
+                    return new JavaScriptSerializer().DeserializeObject(r.ReadToEnd()) as Dictionary<string, object>;
             }
-            try { return new JavaScriptSerializer().DeserializeObject(Encoding.UTF8.GetString(ms.ToArray())) as Dictionary<string, object>; }
             catch (Exception) { return null; }
         }
 

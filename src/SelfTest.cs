@@ -220,7 +220,8 @@ namespace AlnoRel
             Console.WriteLine();
             Console.WriteLine("Warcry launcher journal-hotkey test");
             if (File.Exists(Path.Combine(Settings.GameFolder, "ferentus_server.exe"))
-                || Settings.GameFolder.IndexOf("NORTERIO_V3TEST", StringComparison.OrdinalIgnoreCase) >= 0)
+                || Settings.GameFolder.IndexOf("NORTERIO_V3TEST", StringComparison.OrdinalIgnoreCase) >= 0
+                || string.Equals(Path.GetFullPath(Settings.GameFolder).TrimEnd('\\'), Path.GetDirectoryName(Updater.SelfPath).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
             {
                 Console.WriteLine("REFUSED: pass --game-dir <TEST folder>");
                 return 2;

@@ -63,6 +63,14 @@ namespace AlnoRel.Tests
                     { { "NORTERIO_CONFIGURE_DAT", Path.Combine(Env.Repo, "stubs", "game", "data", "Configure.dat") } });
                 Assert.True(r.Exit == 0, r.Out);
             }
+            using (var g = new Tmp())
+            {
+                foreach (string f in Directory.GetFiles(Path.GetDirectoryName(Env.Launcher))) File.Copy(f, g[Path.GetFileName(f)]);
+                Directory.CreateDirectory(g["user"]);
+                File.WriteAllText(g["user/Player.dat"], "[Game Option]\n");
+                var r = Env.Run("--journal-test --game-dir \"" + g.Dir + "\"", exe: g["WarcryLauncher.exe"]);
+                Assert.True(r.Exit == 2 && File.Exists(g["user/Player.dat"]) && !File.Exists(g["launcher.ini"]), r.Out);
+            }
         }
     }
 }

@@ -126,8 +126,8 @@ namespace AlnoRel
             for (int i = 0; i < src.Length;)
             {
                 starts.Add(i);
-                int nl0 = src.IndexOf('\n', i);
-                i = nl0 < 0 ? src.Length : nl0 + 1;
+                int lineEnd = src.IndexOf('\n', i);
+                i = lineEnd < 0 ? src.Length : lineEnd + 1;
             }
             int header = -1, secEnd = starts.Count;
             for (int n = 0; n < starts.Count; n++)

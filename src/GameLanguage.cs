@@ -27,7 +27,7 @@ namespace AlnoRel
         public static bool IsValid(string v)
         {
             // Case-insensitive on purpose; callers lower-case the code afterwards before comparing
-            // it to "eng" or PackLangs.
+            // it to "eng" or PackLang.
             return v != null && Array.IndexOf(Codes, v.ToLowerInvariant()) >= 0;
         }
 
@@ -37,7 +37,7 @@ namespace AlnoRel
         /// Only this code has a pack; every other code goes down the restore-from-data\lang\eng
         /// path in ApplyPack.
         /// </summary>
-        public const string PackLangs = "kor";
+        public const string PackLang = "kor";
 
         /// <summary>
         /// Latin-1 maps each byte to one char and back, so decoding and re-encoding leaves bytes
@@ -347,17 +347,17 @@ namespace AlnoRel
             List<PackEntry> entries = null;
             // An unreadable manifest matters only when installing the pack; a restore goes ahead
             // without it.
-            try { entries = ReadPack(gameDir, PackLangs); }
-            catch (Exception ex) { if (code == PackLangs) return "pack-unreadable:" + ex.GetType().Name; }
+            try { entries = ReadPack(gameDir, PackLang); }
+            catch (Exception ex) { if (code == PackLang) return "pack-unreadable:" + ex.GetType().Name; }
             string basePack = Path.Combine(gameDir, @"data\lang\eng");
-            if (code == PackLangs && entries == null) return "no-pack";
-            if (code != PackLangs && entries == null && !Directory.Exists(basePack)) return "none";
+            if (code == PackLang && entries == null) return "no-pack";
+            if (code != PackLang && entries == null && !Directory.Exists(basePack)) return "none";
             // Checked after the cheap early exits, but before any file is touched.
             if (JournalHotkey.ClientRunningFrom(gameDir)) return "client-running";
             int installed = 0, already = 0, skipped = 0;
             System.Text.StringBuilder reason = new System.Text.StringBuilder();
 
-            if (code == PackLangs)
+            if (code == PackLang)
             {
                 foreach (PackEntry e in entries)
                 {
@@ -480,7 +480,7 @@ namespace AlnoRel
             // its end.
             if (!abs.EndsWith("\\" + rel, StringComparison.OrdinalIgnoreCase)) return false;
             string gameDir = abs.Substring(0, abs.Length - rel.Length - 1);
-            List<PackEntry> entries = ReadPack(gameDir, PackLangs);
+            List<PackEntry> entries = ReadPack(gameDir, PackLang);
             if (entries == null) return false;
             foreach (PackEntry e in entries)
             {

@@ -723,12 +723,12 @@ namespace AlnoRel
             GameLanguage.Apply(Settings.GameFolder, gl);
             }
             // Apply the chosen display mode for the desktop resolution.
-            var setSettings = Settings.Active;
-            if (setSettings != null)
-                try { DisplayMode.DesktopSize(out int dw, out int dh); lock (setSettings) { DisplayMode.Apply(Settings.GameFolder, setSettings, dw, dh); } setSettings.Save(); } catch (Exception) { }
+            var active = Settings.Active;
+            if (active != null)
+                try { DisplayMode.DesktopSize(out int dw, out int dh); lock (active) { DisplayMode.Apply(Settings.GameFolder, active, dw, dh); } active.Save(); } catch (Exception) { }
             // Write the high-performance GPU preference for the client.
-            if (setSettings != null)
-                try { lock (setSettings) { GpuOptions.ApplyHighPerf(setSettings.HighPerfGpu, GpuOptions.ClientPaths(), setSettings.GpuPrefPaths, "Software\\Microsoft\\DirectX\\UserGpuPreferences"); } setSettings.Save(); }
+            if (active != null)
+                try { lock (active) { GpuOptions.ApplyHighPerf(active.HighPerfGpu, GpuOptions.ClientPaths(), active.GpuPrefPaths, "Software\\Microsoft\\DirectX\\UserGpuPreferences"); } active.Save(); }
                 catch (Exception) { }
             // FileName is set last, after all the game folder files are written.
             psi.FileName = GameLauncher.PrepareClientExe();

@@ -81,30 +81,30 @@ namespace AlnoRel
             // a console and returns its exit code without opening any window.
             if (Has(args, "--serverchoice-test"))
             {
-                Console0();
+                AttachParentConsole();
                 return ServerChoice.SelfTestResolve();
             }
             if (Has(args, "--selftest"))
             {
-                Console0();
+                AttachParentConsole();
                 return SelfTest.Run();
             }
             // Ignored unless --game-dir is also given, and in that case startup falls through to
             // the later checks.
             if (Has(args, "--journal-test") && !string.IsNullOrEmpty(gd))
             {
-                Console0();
+                AttachParentConsole();
                 return SelfTest.RunJournalOnly();
             }
             if (Has(args, "--update-only"))
             {
-                Console0();
+                AttachParentConsole();
                 return UpdateOnly(args);
             }
 
             if (Has(args, "--shortcut-test"))
             {
-                Console0();
+                AttachParentConsole();
                 return Shortcut.SelfTest();
             }
 
@@ -118,7 +118,7 @@ namespace AlnoRel
             return 0;
         }
 
-        private static void Console0()
+        private static void AttachParentConsole()
         {
             // Attaches to the parent console only when no stdout handle exists, so redirected
             // output keeps going to its file or pipe.

@@ -15,12 +15,12 @@ namespace AlnoRel
 
         public static string ClientPath
         {
-            get { return Path.Combine(Settings.GameFolder, "ClientV1.bin"); }
+            get { return Path.Combine(Settings.GameFolder, Settings.ClientExeName); }
         }
 
         public static string RenamedClientPath
         {
-            get { return Path.Combine(Settings.GameFolder, "Warcry.exe"); }
+            get { return Path.Combine(Settings.GameFolder, Settings.RenamedClientExeName); }
         }
 
         // Which client binary to run. When renaming is enabled, copy the game to Warcry.exe and run

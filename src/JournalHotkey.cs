@@ -117,8 +117,8 @@ namespace AlnoRel
         public static bool ClientRunningFrom(string gameDir)
         {
             string[] want = new string[] {
-                Path.GetFullPath(Path.Combine(gameDir, "ClientV1.bin")),
-                Path.GetFullPath(Path.Combine(gameDir, "Warcry.exe")) };
+                Path.GetFullPath(Path.Combine(gameDir, Settings.ClientExeName)),
+                Path.GetFullPath(Path.Combine(gameDir, Settings.RenamedClientExeName)) };
             foreach (Process p in Process.GetProcesses())
             {
                 try

@@ -266,7 +266,7 @@ namespace AlnoRel
                     _settings.HighPerfGpu = hp;
                     // Registry entries are removed only when turning the option off. Turning it on
                     // is written at the next launch.
-                    if (!hp) GpuOptions.ApplyHighPerf(false, GpuOptions.ClientPaths(), _settings.GpuPrefPaths, "Software\\Microsoft\\DirectX\\UserGpuPreferences");
+                    if (!hp) GpuOptions.ApplyHighPerf(false, GpuOptions.ClientPaths(), _settings.GpuPrefPaths, GpuOptions.GpuKey);
                 }
                 TrySave();
             };
@@ -728,7 +728,7 @@ namespace AlnoRel
                 try { DisplayMode.DesktopSize(out int dw, out int dh); lock (active) { DisplayMode.Apply(Settings.GameFolder, active, dw, dh); } active.Save(); } catch (Exception) { }
             // Write the high-performance GPU preference for the client.
             if (active != null)
-                try { lock (active) { GpuOptions.ApplyHighPerf(active.HighPerfGpu, GpuOptions.ClientPaths(), active.GpuPrefPaths, "Software\\Microsoft\\DirectX\\UserGpuPreferences"); } active.Save(); }
+                try { lock (active) { GpuOptions.ApplyHighPerf(active.HighPerfGpu, GpuOptions.ClientPaths(), active.GpuPrefPaths, GpuOptions.GpuKey); } active.Save(); }
                 catch (Exception) { }
             // FileName is set last, after all the game folder files are written.
             psi.FileName = GameLauncher.PrepareClientExe();

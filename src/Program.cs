@@ -62,7 +62,7 @@ namespace AlnoRel
                 // Both files must exist; a folder that has only one of them keeps the exe's own
                 // folder.
                 if (File.Exists(Path.Combine(Settings.GameFolder, "src", "Program.cs")) && parent != null
-                    && File.Exists(Path.Combine(parent.FullName, "ClientV1.bin")))
+                    && File.Exists(Path.Combine(parent.FullName, Settings.ClientExeName)))
                     Settings.GameFolder = parent.FullName;
             }
 

@@ -34,7 +34,7 @@ namespace AlnoRel
                 string value = null;
                 // Every line is scanned, so the last matching key wins. Lines starting with ';' or
                 // '#' are comments. eq > 0 rejects lines with an empty key.
-                foreach (string line in File.ReadAllLines(ini, System.Text.Encoding.UTF8))
+                foreach (string line in File.ReadAllLines(ini, Encoding.UTF8))
                 {
                     string t = line.Trim();
                     int eq = t.IndexOf('=');
@@ -148,7 +148,7 @@ namespace AlnoRel
             {
                 string marker = Path.Combine(dir, TestFolderMarker);
                 if (!File.Exists(marker)) return null;
-                foreach (string line in File.ReadAllLines(marker, System.Text.Encoding.UTF8))
+                foreach (string line in File.ReadAllLines(marker, Encoding.UTF8))
                 {
                     string t = line.Trim();
                     // Only the first non-empty line counts. A marker with only blank lines gives
@@ -261,7 +261,7 @@ namespace AlnoRel
                     // folder would start to count as a TEST folder.
                     if (!File.Exists(marker)
                         && !string.Equals(TestDir, LiveFolder, StringComparison.OrdinalIgnoreCase))
-                        File.WriteAllText(marker, LiveFolder + "\r\n", System.Text.Encoding.UTF8);
+                        File.WriteAllText(marker, LiveFolder + "\r\n", Encoding.UTF8);
                 }
                 catch (Exception) { }   // marker write is advisory; folder still usable
                 foreach (string log in new string[] { "FerentusError.txt", "HerrcotError.txt" })

@@ -79,15 +79,14 @@ namespace AlnoRel
             // Strip the line folding and the NUL terminator, then restore the
             // base64 padding.
             body = body.Replace("\n", "").Replace("\r", "");
-            string core = body.TrimEnd('\0');
             // The file may carry more padding than standard base64 allows, so all '=' are removed
             // and the right amount is recomputed.
-            string core2 = core.TrimEnd('=');
+            string core = body.TrimEnd('\0').TrimEnd('=');
             // Padding restores a length that is a multiple of four, e.g. 10 characters gives pad 2
             // and 11 gives pad 1.
-            int pad = (4 - core2.Length % 4) % 4;
+            int pad = (4 - core.Length % 4) % 4;
             if (pad == 3) return null; // no valid base64 of this length
-            d.Text = L1.GetString(Convert.FromBase64String(core2 + new string('=', pad)));
+            d.Text = L1.GetString(Convert.FromBase64String(core + new string('=', pad)));
             return d;
         }
 
@@ -355,7 +354,7 @@ namespace AlnoRel
             // Checked after the cheap early exits, but before any file is touched.
             if (JournalHotkey.ClientRunningFrom(gameDir)) return "client-running";
             int installed = 0, already = 0, skipped = 0;
-            System.Text.StringBuilder reason = new System.Text.StringBuilder();
+            StringBuilder reason = new StringBuilder();
 
             if (code == PackLang)
             {

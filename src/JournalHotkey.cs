@@ -32,11 +32,9 @@ namespace AlnoRel
         /// </summary>
         public const string BakSuffix = ".bak_ukey"; // name kept for prior installs
 
-        public static System.Collections.Generic.Dictionary<string, Result> Apply(string gameDir)
+        public static Dictionary<string, Result> Apply(string gameDir)
         {
-            System.Collections.Generic.Dictionary<string, Result> rep =
-                new System.Collections.Generic.Dictionary<string, Result>(
-                    StringComparer.OrdinalIgnoreCase);
+            Dictionary<string, Result> rep = new Dictionary<string, Result>(StringComparer.OrdinalIgnoreCase);
             try
             {
                 string uDir = Path.Combine(gameDir, "user");

@@ -54,7 +54,7 @@ namespace AlnoRel
                 if (c >= '0' && c <= '9') return u;
                 // Letters used by other actions are turned away here even though Choices lists
                 // only free letters.
-                if (c >= 'A' && c <= 'Z') return ReservedLetters.IndexOf(c) >= 0 ? (string)null : u;
+                if (c >= 'A' && c <= 'Z') return ReservedLetters.IndexOf(c) >= 0 ? null : u;
                 return null;
             }
             // Function keys are not accepted.

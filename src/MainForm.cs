@@ -201,7 +201,7 @@ namespace AlnoRel
                 _chkShortcut.Checked = Shortcut.DesktopIsMine(_scEnv);
                 _chkShortcut.CheckedChanged += (o, e) =>
                 {
-                    var err = new System.Collections.Generic.List<string>();
+                    var err = new List<string>();
                     // SetDesktop returns the state to store. Its warnings are only logged, never
                     // shown to the player.
                     string state = Shortcut.SetDesktop(_scEnv, _chkShortcut.Checked, err);

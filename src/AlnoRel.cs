@@ -349,7 +349,7 @@ namespace AlnoRel
         /// </summary>
         public static string GameFolder = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\', '/');
         public static Settings Active;   // latest loaded settings
-        // Set when this launch targeted a TEST server folder.
+        // Set when the game folder also holds the game server (ferentus_server.exe).
         public static bool ServerFolder;
 
         // DPAPI for the current user; empty string on failure.
